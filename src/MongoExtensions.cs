@@ -132,7 +132,7 @@ namespace DorleTor
 			return definition
 				.AppendStage(stage)
 				.Unwind(reference.As, options)
-				.As<BsonDocument, TView, TView>();
+				.As<TView, BsonDocument, TView>();
 		}
 
 		public static PipelineDefinition<TView, TView> Include<TView, TProperty>(this PipelineDefinition<TView, TView> definition, Expression<Func<TView, TProperty>> property, Func<PipelineDefinition<TProperty, TProperty>, PipelineDefinition<TProperty, BsonDocument>> action, bool single = true, bool preserve = true)
@@ -152,7 +152,7 @@ namespace DorleTor
 			return definition
 				.AppendStage(stage)
 				.Unwind(reference.As, options)
-				.As<BsonDocument, TView, TView>();
+				.As<TView, BsonDocument, TView>();
 		}
 
 		/// <summary>

@@ -1,6 +1,4 @@
 using Brostech.Controllers;
-using Brostech.Helpers;
-using DorleTor.Constants;
 using DorleTor.Entities;
 using DorleTor.Requests;
 using Microsoft.AspNetCore.Http;
@@ -12,7 +10,6 @@ using FluentValidation.Results;
 using FluentValidation;
 using Brostech;
 using Brostech.Models;
-using DorleTor.Filters;
 using MongoDB.Bson;
 using System.Linq.Expressions;
 

@@ -3,7 +3,6 @@ using DorleTor.Entities;
 using System.Runtime.CompilerServices;
 using Brostech;
 using Brostech.Exceptions;
-using Brostech.Mongo;
 using DorleTor.Services.Abstractions;
 using MongoDB.Driver;
 

@@ -1,6 +1,5 @@
 using Brostech;
 using Brostech.Exceptions;
-using Brostech.Mongo;
 using DorleTor.Entities;
 using DorleTor.Repositories.Abstractions;
 using DorleTor.Services.Abstractions;
@@ -10,7 +9,6 @@ using MongoDB.Driver;
 using MongoDB.Driver.Linq;
 using System.Linq.Expressions;
 using Brostech.Observer;
-using Brostech.Observer.Abstractions;
 
 namespace DorleTor.Services
 {

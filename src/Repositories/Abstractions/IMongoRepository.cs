@@ -116,13 +116,13 @@ internal interface IMongoRepository<T>
     Task<T> FindOneUpdate(
         Expression<Func<T, bool>> filter,
         UpdateDefinition<T> update,
-        ReturnDocument @return = ReturnDocument.After,
+        ReturnDocument returnDocument = ReturnDocument.After,
         CancellationToken cancellation = default
     );
     Task<T> FindOneUpdate(
         FilterDefinition<T> filter,
         UpdateDefinition<T> update,
-        ReturnDocument @return = ReturnDocument.After,
+        ReturnDocument returnDocument = ReturnDocument.After,
         CancellationToken cancellation = default
     );
     /// <summary>
@@ -132,13 +132,13 @@ internal interface IMongoRepository<T>
     Task<T> FindOneUpsert(
         Expression<Func<T, bool>> filter,
         UpdateDefinition<T> update,
-        ReturnDocument @return = ReturnDocument.After,
+        ReturnDocument returnDocument = ReturnDocument.After,
         CancellationToken cancellation = default
     );
     Task<T> FindOneUpsert(
         FilterDefinition<T> filter,
         UpdateDefinition<T> update,
-        ReturnDocument @return = ReturnDocument.After,
+        ReturnDocument returnDocument = ReturnDocument.After,
         CancellationToken cancellation = default
     );
     /// <summary>
