@@ -6,7 +6,7 @@ public class EmptyFilterRequestRecordValidation<T> : AbstractValidator<EmptyFilt
 {
     public EmptyFilterRequestRecordValidation()
     {
-        // Text must be non-empty; the error message is left blank.
-        RuleFor(x => x.Text).NotEmpty().WithMessage("");
+        // Text must be non-empty, with FluentValidation's own message, which may not be blank.
+        RuleFor(x => x.Text).NotEmpty();
     }
 }

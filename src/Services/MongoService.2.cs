@@ -67,7 +67,7 @@ namespace DorleTor.Services
 
 			// Search text loses diacritics and is normalized and trimmed before matching; only a
 			// non-empty result narrows the filter.
-			text = text.Or(string.Empty).RemoveDiacritics().NormalizeString().Trim();
+			text = text.Or(string.Empty).RemoveDiacritics(true).NormalizeString().Trim();
 			if (!string.IsNullOrEmpty(text))
 				filter = filter.And(x => x.Code.StartsWith(text) || x.Text.Contains(text));
 

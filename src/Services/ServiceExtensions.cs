@@ -22,7 +22,9 @@ namespace DorleTor.Services
 
             foreach (var implementation in implementations)
             {
-                RegisterServices(services, implementation, abstractions.Where(x => implementation.IsBasedOn(x)));
+                // The closed IBaseService interfaces too, since the base controllers resolve them.
+                var closed = implementation.ImplementedInterfaces.Where(x => x.IsConstructedGenericType && (x.GetGenericTypeDefinition() == typeof(IBaseService<>) || x.GetGenericTypeDefinition() == typeof(IBaseService<,>)));
+                RegisterServices(services, implementation, abstractions.Where(x => implementation.IsBasedOn(x)).Concat(closed.Select(x => x.GetTypeInfo())));
             }
         }
 
