@@ -90,7 +90,11 @@ function modify(doc, update, inserting) {
         return;
     }
     const { $setOnInsert, ...operators } = update;
-    if (inserting && $setOnInsert) operators.$set = { ...operators.$set, ...$setOnInsert };
+    if (inserting && $setOnInsert) {
+        const { _id, ...fields } = $setOnInsert;
+        if (_id !== undefined) doc._id = _id;
+        operators.$set = { ...operators.$set, ...fields };
+    }
     if (Object.keys(operators).length) applyUpdate(doc, operators);
 }
 
