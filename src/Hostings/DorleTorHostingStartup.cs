@@ -1,6 +1,8 @@
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.DependencyInjection;
 
+[assembly: HostingStartup(typeof(DorleTor.Hostings.DorleTorHostingStartup))]
+
 namespace DorleTor.Hostings;
 
 internal class DorleTorHostingStartup : IHostingStartup
