@@ -121,11 +121,7 @@ const commands = {
         if (cmd.limit) docs = docs.slice(0, Math.abs(cmd.limit));
         return cursorReply(db, cmd.find, docs);
     },
-    count: (cmd, db) => {
-        let docs = matching(collection(db, cmd.count).docs, cmd.query).slice(cmd.skip || 0);
-        if (cmd.limit) docs = docs.slice(0, Math.abs(cmd.limit));
-        return { n: docs.length, ok: 1 };
-    },
+    count: (cmd, db) => ({ n: matching(collection(db, cmd.count).docs, cmd.query).length, ok: 1 }),
     distinct: (cmd, db) => {
         const values = new Map();
         for (const doc of matching(collection(db, cmd.distinct).docs, cmd.query)) {
@@ -195,7 +191,7 @@ const commands = {
         return { createdCollectionAutomatically: false, numIndexesBefore: before, numIndexesAfter: indexes.size, ok: 1 };
     },
 };
-commands.isMaster = commands.ismaster = commands.hello;
+commands.isMaster = commands.hello;
 
 function run(cmd, connection) {
     const name = Object.keys(cmd)[0];
