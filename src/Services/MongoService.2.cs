@@ -50,8 +50,8 @@ namespace DorleTor.Services
 
 			IAggregateFluent<TEntity> mappings = CreateEntityAggregate(filter, mongoSort.GetSortDefinition());
 			// The cursor streams results batch by batch, so the full result set is never held in
-			// memory.
-			IAsyncCursor<TView> cursor = await ConvertToViewAggregate(mappings).ToCursorAsync(cancellation);
+			// memory; it is disposed however the enumeration ends.
+			using IAsyncCursor<TView> cursor = await ConvertToViewAggregate(mappings).ToCursorAsync(cancellation);
 			while (await cursor.MoveNextAsync(cancellation))
 				foreach (TView model in cursor.Current)
 					yield return model;

@@ -19,8 +19,19 @@ function collection(db, name) {
     return collections.get(name);
 }
 
-function cursorReply(db, name, docs) {
-    return { cursor: { firstBatch: docs, id: BSON.Long.ZERO, ns: `${db}.${name}` }, ok: 1 };
+// As a real server does, the first batch holds batchSize documents (101 when none is asked) and
+// the rest stays on an open cursor until getMore drains it or killCursors closes it.
+const cursors = new Map();
+let cursorIds = 0;
+
+function cursorReply(db, name, docs, batchSize = 101) {
+    const ns = `${db}.${name}`;
+    let id = BSON.Long.ZERO;
+    if (docs.length > batchSize) {
+        id = BSON.Long.fromNumber(++cursorIds);
+        cursors.set(id.toString(), { ns, docs: docs.slice(batchSize) });
+    }
+    return { cursor: { firstBatch: docs.slice(0, batchSize), id, ns }, ok: 1 };
 }
 
 function matching(docs, filter, sort) {
@@ -119,8 +130,17 @@ const commands = {
         let docs = matching(collection(db, cmd.find).docs, cmd.filter, cmd.sort);
         docs = docs.slice(cmd.skip || 0);
         if (cmd.limit) docs = docs.slice(0, Math.abs(cmd.limit));
-        return cursorReply(db, cmd.find, docs);
+        return cursorReply(db, cmd.find, docs, cmd.batchSize);
     },
+    getMore: (cmd) => {
+        const id = String(cmd.getMore), cursor = cursors.get(id);
+        if (!cursor) return { ok: 0, code: 43, codeName: 'CursorNotFound', errmsg: `cursor id ${id} not found` };
+        const batch = cursor.docs.splice(0, cmd.batchSize || cursor.docs.length);
+        if (!cursor.docs.length) cursors.delete(id);
+        return { cursor: { nextBatch: batch, id: cursor.docs.length ? BSON.Long.fromString(id) : BSON.Long.ZERO, ns: cursor.ns }, ok: 1 };
+    },
+    killCursors: (cmd) => ({ cursorsKilled: cmd.cursors.filter(id => cursors.delete(String(id))), ok: 1 }),
+    serverStatus: () => ({ metrics: { cursor: { open: { total: cursors.size } } }, ok: 1 }),
     count: (cmd, db) => ({ n: matching(collection(db, cmd.count).docs, cmd.query).length, ok: 1 }),
     distinct: (cmd, db) => {
         const values = new Map();
@@ -177,7 +197,7 @@ const commands = {
         modify(doc, cmd.update, false);
         return { lastErrorObject: { n: 1, updatedExisting: true }, value: cmd.new ? doc : before, ok: 1 };
     },
-    aggregate: (cmd, db) => cursorReply(db, cmd.aggregate, aggregate(db, collection(db, cmd.aggregate).docs, cmd.pipeline)),
+    aggregate: (cmd, db) => cursorReply(db, cmd.aggregate, aggregate(db, collection(db, cmd.aggregate).docs, cmd.pipeline), cmd.cursor?.batchSize),
     createIndexes: (cmd, db) => {
         const indexes = collection(db, cmd.createIndexes).indexes;
         const before = indexes.size;

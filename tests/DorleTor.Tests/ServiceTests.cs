@@ -225,6 +225,13 @@ public class ServiceTests(MongoServer server) : IAsyncLifetime
         Assert.Equal(0, (await _products.SearchViewPagingByExpression(1, 10, "nothing", x => true)).Count);
 
         Assert.Equal("H1", (await _products.GetSingleViewByExpression(x => x.CategoryCode == "TOOLS", _products.CreateSortExpression().Ascending(x => x.Code))).Code);
+
+        // A stream left after its first view still closes the server cursor that holds the rest.
+        await _products.InsertMany(Enumerable.Range(0, 101).Select(i => new Product { Code = $"P{i}", CategoryCode = "TOOLS" }).ToList());
+        await foreach (var view in _products.GetAsyncViewByExpression(x => true))
+            break;
+        var status = await Collection<Category>("categories").Database.RunCommandAsync<BsonDocument>(new BsonDocument("serverStatus", 1));
+        Assert.Equal(0, status["metrics"]["cursor"]["open"]["total"].ToInt32());
     }
 
     [Fact]

@@ -22,7 +22,7 @@ namespace DorleTor.Logging.Enrichers
 
         public void Enrich(LogEvent logEvent, ILogEventPropertyFactory propertyFactory)
         {
-            var scope = em.CreateScope();
+            using var scope = em.CreateScope();
             var accessor = scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>();
             var context = accessor.HttpContext;
             // Events logged outside an HTTP request get none of these properties.
