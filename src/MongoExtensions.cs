@@ -25,10 +25,10 @@ namespace DorleTor
 
 			return new BrostechDelegatedPipelineStageDefinition<TInput, TOutput>(
 				"$lookup",
-				(inputSerializer, sr) =>
+				(inputSerializer, registry) =>
 				{
 					// get serializer
-					var serializer = options.ForeignSerializer ?? inputSerializer as IBsonSerializer<TProperty> ?? sr.GetSerializer<TProperty>();
+					var serializer = options.ForeignSerializer ?? inputSerializer as IBsonSerializer<TProperty> ?? registry.GetSerializer<TProperty>();
 
 					// With single set, the sub-pipeline ends in $limit 1, so each joined array
 					// holds at most one document. A null definition gets no limit.
@@ -40,7 +40,7 @@ namespace DorleTor
 					var pipelineBsonArray =
 						definition == null ?
 						new BsonArray() :
-						new BsonArray(definition.Render(new RenderArgs<TProperty>(serializer, sr)).Documents);
+						new BsonArray(definition.Render(new RenderArgs<TProperty>(serializer, registry)).Documents);
 
 					return new RenderedPipelineStageDefinition<TOutput>(
 						"$lookup",
@@ -53,7 +53,7 @@ namespace DorleTor
 								.Add("as", as_)
 								.Add("pipeline", pipelineBsonArray)
 								),
-						sr.GetSerializer<TOutput>());
+						registry.GetSerializer<TOutput>());
 				});
 		}
 

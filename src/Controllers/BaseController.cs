@@ -152,7 +152,7 @@ namespace DorleTor.Controllers
             // translates or runs the expression, not here; with PrepareActionDefinition using
             // SetOnInsert, the intent is a filter that matches no existing record so the update
             // inserts a new one.
-            Expression<Func<T, bool>> expressions = x => x.Id == ObjectId.GenerateNewId().ToString();
+            Expression<Func<T, bool>> filter = x => x.Id == ObjectId.GenerateNewId().ToString();
 
             var model = await GetAction(request);
             // GetAction builds the field updates from the request first, then
@@ -160,7 +160,7 @@ namespace DorleTor.Controllers
             // receive rather than replace it, or the request fields are lost.
             var definition = await PrepareActionDefinition(request, model);
 
-            var entity = await _service.CreateAsync(expressions, definition, cancellation);
+            var entity = await _service.CreateAsync(filter, definition, cancellation);
 
             // PostCreateAsync runs before PostExecuteAsync; both run only after the record is
             // stored, so a hook that throws returns an error even though the record already

@@ -574,7 +574,7 @@ internal class MongoRepository<T> : IMongoRepository<T> where T : BaseEntity
         {
             // For each element, mapper runs before filter. Both run when ToList enumerates, so an
             // exception in either stops the batch before anything in this chunk is written.
-            var listr = chunk
+            var models = chunk
                 .Select(element => new
                 {
                     element,
@@ -589,7 +589,7 @@ internal class MongoRepository<T> : IMongoRepository<T> where T : BaseEntity
             // Each chunk is a separate ordered bulk write with no transaction around the loop. If
             // one chunk fails, the chunks already written stay committed, and later chunks are
             // never sent.
-            await _collection.BulkWriteAsync(listr, cancellationToken: cancellation);
+            await _collection.BulkWriteAsync(models, cancellationToken: cancellation);
         }
     }
 
@@ -614,7 +614,7 @@ internal class MongoRepository<T> : IMongoRepository<T> where T : BaseEntity
         var chunks = requests.Chunk(size);
         foreach (var chunk in chunks)
         {
-            var listr = chunk
+            var models = chunk
                 .Select(element => new
                 {
                     element,
@@ -626,7 +626,7 @@ internal class MongoRepository<T> : IMongoRepository<T> where T : BaseEntity
                         IsUpsert = false
                     }
                 ).Cast<WriteModel<T>>().ToList();
-            await _collection.BulkWriteAsync(listr, cancellationToken: cancellation);
+            await _collection.BulkWriteAsync(models, cancellationToken: cancellation);
         }
     }
 
@@ -651,7 +651,7 @@ internal class MongoRepository<T> : IMongoRepository<T> where T : BaseEntity
         var chunks = requests.Chunk(size);
         foreach (var chunk in chunks)
         {
-            var listr = chunk
+            var models = chunk
                 .Select(element => new
                 {
                     element,
@@ -663,7 +663,7 @@ internal class MongoRepository<T> : IMongoRepository<T> where T : BaseEntity
                         IsUpsert = false
                     }
                 ).Cast<WriteModel<T>>().ToList();
-            await _collection.BulkWriteAsync(listr, cancellationToken: cancellation);
+            await _collection.BulkWriteAsync(models, cancellationToken: cancellation);
         }
     }
 
@@ -716,15 +716,15 @@ internal class MongoRepository<T> : IMongoRepository<T> where T : BaseEntity
     public async Task CreateIndex(
         string name,
         IndexKeysDefinition<T> definition,
-        bool spare = false,
+        bool sparse = false,
         CancellationToken cancellation = default)
     {
         var options = new CreateIndexOptions()
         {
             Name = name,
-            Sparse = spare
+            Sparse = sparse
         };
-        // The spare flag maps to Sparse: a sparse index leaves out documents that lack the indexed
+        // The sparse flag maps to Sparse: a sparse index leaves out documents that lack the indexed
         // field. Re-creating an index with the same name and keys does nothing, while the same
         // name with different keys makes the server reject the call.
         await _collection.Indexes.CreateOneAsync(new CreateIndexModel<T>(

@@ -73,16 +73,16 @@ namespace DorleTor.Services
 
 			IAggregateFluent<TEntity> mappings = CreateEntityAggregate(filter, mongoSort.GetSortDefinition());
 
-			FetchResult<TView> entity = new FetchResult<TView>();
+			FetchResult<TView> result = new FetchResult<TView>();
 			// The count runs on the filtered pipeline before skip and limit, so it is the total
 			// across all pages. With no match the count stage yields no document, hence the 0.
-			entity.Count = (await mappings.Count().FirstOrDefaultAsync(cancellation))?.Count ?? 0;
+			result.Count = (await mappings.Count().FirstOrDefaultAsync(cancellation))?.Count ?? 0;
 			// Skips (page - 1) * quantity rows, so page 0 and page 1 both start at the first row;
 			// e.g. page 3 with quantity 20 skips 40. A quantity of zero or less skips nothing and
 			// still returns 10 rows.
-			entity.Models = await ConvertToViewAggregate(mappings.Skip(Math.Max(0, page - 1) * quantity).Limit(quantity > 0 ? quantity : 10)).ToListAsync(cancellation);
+			result.Models = await ConvertToViewAggregate(mappings.Skip(Math.Max(0, page - 1) * quantity).Limit(quantity > 0 ? quantity : 10)).ToListAsync(cancellation);
 
-			return entity;
+			return result;
 		}
 
 		public async Task<FetchResult<TView>> GetViewPagingByExpression(int page, int quantity, Expression<Func<TEntity, bool>> filter, ISortExpression<TEntity> sort = null, CancellationToken cancellation = default)
@@ -95,11 +95,11 @@ namespace DorleTor.Services
 
 			IAggregateFluent<TEntity> mappings = CreateEntityAggregate(filter, mongoSort.GetSortDefinition());
 
-			FetchResult<TView> entity = new FetchResult<TView>();
-			entity.Count = (await mappings.Count().FirstOrDefaultAsync(cancellation))?.Count ?? 0;
-			entity.Models = await ConvertToViewAggregate(mappings.Skip(Math.Max(0, page - 1) * quantity).Limit(quantity > 0 ? quantity : 10)).ToListAsync(cancellation);
+			FetchResult<TView> result = new FetchResult<TView>();
+			result.Count = (await mappings.Count().FirstOrDefaultAsync(cancellation))?.Count ?? 0;
+			result.Models = await ConvertToViewAggregate(mappings.Skip(Math.Max(0, page - 1) * quantity).Limit(quantity > 0 ? quantity : 10)).ToListAsync(cancellation);
 
-			return entity;
+			return result;
 		}
 
 		public async Task<TView> GetSingleViewByExpression(Expression<Func<TEntity, bool>> filter, ISortExpression<TEntity> sort = null, int position = 1, CancellationToken cancellation = default)

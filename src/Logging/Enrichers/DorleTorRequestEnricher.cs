@@ -13,16 +13,16 @@ namespace DorleTor.Logging.Enrichers
     /// </summary>
     internal class DorleTorRequestEnricher : ILogEventEnricher
     {
-        private IServiceProvider em;
+        private IServiceProvider _provider;
 
         public DorleTorRequestEnricher(IServiceProvider provider)
         {
-            em = provider;
+            _provider = provider;
         }
 
         public void Enrich(LogEvent logEvent, ILogEventPropertyFactory propertyFactory)
         {
-            using var scope = em.CreateScope();
+            using var scope = _provider.CreateScope();
             var accessor = scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>();
             var context = accessor.HttpContext;
             // Events logged outside an HTTP request get none of these properties.

@@ -239,13 +239,12 @@ internal interface IMongoRepository<T>
         CancellationToken cancellation = default
     );
     /// <summary>
-    /// The flag is spelled spare but sits where a sparse index option would go; callers pass it by
-    /// that name.
+    /// The sparse flag builds an index that leaves out documents lacking the indexed field.
     /// </summary>
     Task CreateIndex(
         string name,
         IndexKeysDefinition<T> definition,
-        bool spare = false,
+        bool sparse = false,
         CancellationToken cancellation = default
     );
     Task CreateIndexes(
@@ -253,7 +252,7 @@ internal interface IMongoRepository<T>
         CancellationToken cancellation = default
     );
     Task CreateIndexes(
-        List<(string name, IndexKeysDefinition<T> definition, bool spare)> definitions,
+        List<(string name, IndexKeysDefinition<T> definition, bool sparse)> definitions,
         CancellationToken cancellation = default
     );
 }
