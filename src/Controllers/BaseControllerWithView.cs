@@ -38,9 +38,9 @@ namespace DorleTor.Controllers
 
 
         [HttpPost]
-        [SwaggerResponse(200)]
-        [SwaggerResponse(500)]
-        [SwaggerResponse(400, type: typeof(MessageResponse))]
+        [SwaggerResponse(StatusCodes.Status200OK)]
+        [SwaggerResponse(StatusCodes.Status500InternalServerError)]
+        [SwaggerResponse(StatusCodes.Status400BadRequest, type: typeof(MessageResponse))]
         [SwaggerOperation(summary: "Danh sách tất cả bản ghi")]
         public virtual async Task<ActionResult<IEnumerable<TEntity>>> GetSelectizeAsync(CancellationToken cancellation)
         {
@@ -57,15 +57,15 @@ namespace DorleTor.Controllers
             } catch (Exception ex)
             {
                 // The 500 body is a plain string, not a MessageResponse.
-                return StatusCode(500, ex.Message);
+                return StatusCode(StatusCodes.Status500InternalServerError, ex.Message);
             }
         }
 
 
         [HttpPost("{page:int}/{quantity:int}")]
-        [SwaggerResponse(200)]
-        [SwaggerResponse(400, type: typeof(MessageResponse))]
-        [SwaggerResponse(500)]
+        [SwaggerResponse(StatusCodes.Status200OK)]
+        [SwaggerResponse(StatusCodes.Status400BadRequest, type: typeof(MessageResponse))]
+        [SwaggerResponse(StatusCodes.Status500InternalServerError)]
         [SwaggerOperation(summary: "Tìm kiếm bản ghi theo phân trang")]
         public virtual async Task<ActionResult<FetchResult<TView>>> GetByPageAndQuantityAsync(int page, int quantity, [FromBody] TFilter filter, CancellationToken cancellation)
         {
@@ -93,14 +93,14 @@ namespace DorleTor.Controllers
                 return Ok(result);
             } catch (Exception ex)
             {
-                return StatusCode(500, ex.Message);
+                return StatusCode(StatusCodes.Status500InternalServerError, ex.Message);
             }
         }
 
         [HttpPost("{idOrCode}")]
-        [SwaggerResponse(200)]
-        [SwaggerResponse(400, type: typeof(MessageResponse))]
-        [SwaggerResponse(500)]
+        [SwaggerResponse(StatusCodes.Status200OK)]
+        [SwaggerResponse(StatusCodes.Status400BadRequest, type: typeof(MessageResponse))]
+        [SwaggerResponse(StatusCodes.Status500InternalServerError)]
         [SwaggerOperation(summary: "Tìm kiếm bản ghi theo mã")]
         public virtual async Task<ActionResult<TView>> GetByCodeAsync(string idOrCode, CancellationToken cancellation)
         {
@@ -117,14 +117,14 @@ namespace DorleTor.Controllers
                 return Ok(findItem);
             } catch (Exception ex)
             {
-                return StatusCode(500, ex.Message);
+                return StatusCode(StatusCodes.Status500InternalServerError, ex.Message);
             }
         }
 
         [HttpPost("create")]
-        [SwaggerResponse(200)]
-        [SwaggerResponse(400, type: typeof(MessageResponse))]
-        [SwaggerResponse(500)]
+        [SwaggerResponse(StatusCodes.Status200OK)]
+        [SwaggerResponse(StatusCodes.Status400BadRequest, type: typeof(MessageResponse))]
+        [SwaggerResponse(StatusCodes.Status500InternalServerError)]
         [SwaggerOperation(summary: "Thêm mới bản ghi")]
         public virtual async Task<ActionResult<TEntity>> CreateAsync([FromBody] TAction request, CancellationToken cancellation)
         {
@@ -162,14 +162,14 @@ namespace DorleTor.Controllers
                 return Ok(result);
             } catch (Exception ex)
             {
-                return StatusCode(500, ex.Message);
+                return StatusCode(StatusCodes.Status500InternalServerError, ex.Message);
             }
         }
 
         [HttpPost("update/{idOrCode}")]
-        [SwaggerResponse(200)]
-        [SwaggerResponse(400, type: typeof(MessageResponse))]
-        [SwaggerResponse(500)]
+        [SwaggerResponse(StatusCodes.Status200OK)]
+        [SwaggerResponse(StatusCodes.Status400BadRequest, type: typeof(MessageResponse))]
+        [SwaggerResponse(StatusCodes.Status500InternalServerError)]
         [SwaggerOperation(summary: "Cập nhật bản ghi")]
         public virtual async Task<IActionResult> UpdateAsync([FromRoute] string idOrCode, [FromBody] TAction request, CancellationToken cancellation)
         {
@@ -220,14 +220,14 @@ namespace DorleTor.Controllers
             }
             catch (Exception ex)
             {
-                return StatusCode(500, ex.Message);
+                return StatusCode(StatusCodes.Status500InternalServerError, ex.Message);
             }
         }
 
         [HttpPost("delete/{idOrCode}")]
-        [SwaggerResponse(200)]
-        [SwaggerResponse(400, type: typeof(MessageResponse))]
-        [SwaggerResponse(500)]
+        [SwaggerResponse(StatusCodes.Status200OK)]
+        [SwaggerResponse(StatusCodes.Status400BadRequest, type: typeof(MessageResponse))]
+        [SwaggerResponse(StatusCodes.Status500InternalServerError)]
         [SwaggerOperation(summary: "Xóa bản ghi")]
         public virtual async Task<ActionResult<TEntity>> DeleteAsync([FromRoute] string idOrCode, CancellationToken cancellation)
         {
@@ -258,14 +258,14 @@ namespace DorleTor.Controllers
             }
             catch (Exception ex)
             {
-                return StatusCode(500, ex.Message);
+                return StatusCode(StatusCodes.Status500InternalServerError, ex.Message);
             }
         }
 
         [HttpPost("published/{idOrCode}")]
-        [SwaggerResponse(200)]
-        [SwaggerResponse(400, type: typeof(MessageResponse))]
-        [SwaggerResponse(500)]
+        [SwaggerResponse(StatusCodes.Status200OK)]
+        [SwaggerResponse(StatusCodes.Status400BadRequest, type: typeof(MessageResponse))]
+        [SwaggerResponse(StatusCodes.Status500InternalServerError)]
         [SwaggerOperation(summary: "Xuất bản bản ghi")]
         public virtual async Task<ActionResult<TEntity>> PublishedAsync(string idOrCode, CancellationToken cancellation)
         {
@@ -293,14 +293,14 @@ namespace DorleTor.Controllers
             }
             catch (Exception ex)
             {
-                return StatusCode(500, ex.Message);
+                return StatusCode(StatusCodes.Status500InternalServerError, ex.Message);
             }
         }
 
         [HttpPost("unpublished/{idOrCode}")]
-        [SwaggerResponse(200)]
-        [SwaggerResponse(400, type: typeof(MessageResponse))]
-        [SwaggerResponse(500)]
+        [SwaggerResponse(StatusCodes.Status200OK)]
+        [SwaggerResponse(StatusCodes.Status400BadRequest, type: typeof(MessageResponse))]
+        [SwaggerResponse(StatusCodes.Status500InternalServerError)]
         [SwaggerOperation(summary: "Hủy xuất bản bản ghi")]
         public virtual async Task<ActionResult<TEntity>> UnpublishedAsync(string idOrCode, CancellationToken cancellation)
         {
@@ -327,7 +327,7 @@ namespace DorleTor.Controllers
             }
             catch (Exception ex)
             {
-                return StatusCode(500, ex.Message);
+                return StatusCode(StatusCodes.Status500InternalServerError, ex.Message);
             }
         }
 
