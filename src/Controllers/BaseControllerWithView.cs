@@ -48,7 +48,7 @@ namespace DorleTor.Controllers
                 // Only ACTIVE records are listed, ordered by name, with no paging. The whole
                 // matching set is returned.
                 var orders = _service.CreateSortExpression().Ascending(x => x.Name);
-                var filter = (Expression<Func<TEntity, bool>>)(x => x.Status == "ACTIVE");
+                Expression<Func<TEntity, bool>> filter = x => x.Status == "ACTIVE";
 
                 var entities = await _service.GetByExpression(filter, orders, cancellation);
 
@@ -146,10 +146,9 @@ namespace DorleTor.Controllers
                 // The id is freshly generated, so this filter cannot match a stored record and the
                 // write can only insert a new one. Using a real id here would let create overwrite
                 // that record.
-                var filter = (Expression<Func<TEntity, bool>>)(x => x.Id == MongoDB.Bson.ObjectId.GenerateNewId().ToString());
-                var prepareRequest = request;
+                Expression<Func<TEntity, bool>> filter = x => x.Id == MongoDB.Bson.ObjectId.GenerateNewId().ToString();
                 var definition = await GetAction(request);
-                var action = await PrepareActionDefinition(prepareRequest, definition);
+                var action = await PrepareActionDefinition(request, definition);
 
                 var result = await _service.CreateAsync(filter, action, cancellation);
 
@@ -197,9 +196,8 @@ namespace DorleTor.Controllers
 
                 // The filter is built from the same id-or-code value that the route uses.
                 var filter = _service.GetFilterExpression(idOrCode);
-                var prepareRequest = request;
                 var definition = await GetAction(request);
-                var action = await PrepareActionDefinition(prepareRequest, definition);
+                var action = await PrepareActionDefinition(request, definition);
 
                 var result = await _service.UpdateAsync(filter, action, cancellation);
 
@@ -385,11 +383,9 @@ namespace DorleTor.Controllers
         {
             // Records are ordered by code ascending, and records with equal codes put the newest
             // first.
-            var orders = _service.CreateSortExpression()
-                                 .Ascending(x => x.Code)
-                                 .Descending(x => x.CreatedDate);
-
-            return orders;
+            return _service.CreateSortExpression()
+                .Ascending(x => x.Code)
+                .Descending(x => x.CreatedDate);
         }
 
         protected BadRequestObjectResult ToBadRequest(ValidationResult result)

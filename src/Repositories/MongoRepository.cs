@@ -92,9 +92,8 @@ internal class MongoRepository<T> : IMongoRepository<T> where T : BaseEntity
         SortDefinition<T>? sort = null,
         CancellationToken cancellation = default)
     {
-        var data = await CreateFluent(filter, sort)
+        return await CreateFluent(filter, sort)
             .ToListAsync(cancellation);
-        return data;
     }
 
     /// <summary>
@@ -108,9 +107,8 @@ internal class MongoRepository<T> : IMongoRepository<T> where T : BaseEntity
         SortDefinition<T>? sort = null,
         CancellationToken cancellation = default)
     {
-        var data = await CreateFluent(filter, sort)
+        return await CreateFluent(filter, sort)
             .ToListAsync(cancellation);
-        return data;
     }
 
     /// <summary>
@@ -131,11 +129,10 @@ internal class MongoRepository<T> : IMongoRepository<T> where T : BaseEntity
         // Page is 1-based, and pages 0 and 1 both return the first page. For example, page 3 with
         // quantity 20 skips 40 and returns up to 20. A quantity of 0 means no limit to the server,
         // so the whole remaining result comes back.
-        var data = await CreateFluent(filter, sort)
+        return await CreateFluent(filter, sort)
             .Skip(Math.Max(0, page - 1) * quantity)
             .Limit(quantity)
             .ToListAsync(cancellation);
-        return data;
     }
 
     /// <summary>
@@ -155,11 +152,10 @@ internal class MongoRepository<T> : IMongoRepository<T> where T : BaseEntity
     {
         // Same paging rule as the expression overload: page 3 with quantity 20 skips 40, and
         // quantity 0 removes the limit.
-        var data = await CreateFluent(filter, sort)
+        return await CreateFluent(filter, sort)
             .Skip(Math.Max(0, page - 1) * quantity)
             .Limit(quantity)
             .ToListAsync(cancellation);
-        return data;
     }
 
     /// <summary>
@@ -172,9 +168,8 @@ internal class MongoRepository<T> : IMongoRepository<T> where T : BaseEntity
     {
         // Position is 1-based: position 3 skips 2 documents. The result is null when fewer than
         // position documents match, even though the return type is not marked nullable.
-        var data = await CreateFluent(filter, sort)
+        return await CreateFluent(filter, sort)
             .Skip(position - 1).Limit(1).FirstOrDefaultAsync(cancellation);
-        return data;
     }
 
     /// <summary>
@@ -187,9 +182,8 @@ internal class MongoRepository<T> : IMongoRepository<T> where T : BaseEntity
     {
         // Same 1-based position rule as the expression overload. The result is null when there is
         // no document at that position.
-        var data = await CreateFluent(filter, sort)
+        return await CreateFluent(filter, sort)
             .Skip(position - 1).Limit(1).FirstOrDefaultAsync(cancellation);
-        return data;
     }
 
     /// <summary>
@@ -200,8 +194,7 @@ internal class MongoRepository<T> : IMongoRepository<T> where T : BaseEntity
     {
         // This is an estimate taken from collection metadata, with no filter applied. It can
         // differ from an exact count, so use the filtered overloads when the number must be exact.
-        var count = await _collection.EstimatedDocumentCountAsync(cancellationToken: cancellation);
-        return count;
+        return await _collection.EstimatedDocumentCountAsync(cancellationToken: cancellation);
     }
 
     /// <summary>
@@ -213,8 +206,7 @@ internal class MongoRepository<T> : IMongoRepository<T> where T : BaseEntity
         Expression<Func<T, bool>> filter,
         CancellationToken cancellation = default)
     {
-        var total = await _collection.CountAsync(filter: filter, cancellationToken: cancellation);
-        return total;
+        return await _collection.CountAsync(filter: filter, cancellationToken: cancellation);
     }
 
 
@@ -227,8 +219,7 @@ internal class MongoRepository<T> : IMongoRepository<T> where T : BaseEntity
         FilterDefinition<T> filter,
         CancellationToken cancellation = default)
     {
-        var total = await _collection.CountAsync(filter: filter, cancellationToken: cancellation);
-        return total;
+        return await _collection.CountAsync(filter: filter, cancellationToken: cancellation);
     }
 
     /// <summary>
@@ -328,8 +319,7 @@ internal class MongoRepository<T> : IMongoRepository<T> where T : BaseEntity
         };
         // Only the first matching document is changed. The result is null when nothing matches.
         // ReturnDocument.Before returns the state prior to the update.
-        var result = await _collection.FindOneAndUpdateAsync(filter: filter, update: update, options: options, cancellationToken: cancellation);
-        return result;
+        return await _collection.FindOneAndUpdateAsync(filter: filter, update: update, options: options, cancellationToken: cancellation);
     }
 
     /// <summary>
@@ -349,8 +339,7 @@ internal class MongoRepository<T> : IMongoRepository<T> where T : BaseEntity
             ReturnDocument = @return
         };
         // Null when nothing matches. Only the first match is updated.
-        var result = await _collection.FindOneAndUpdateAsync(filter: filter, update: update, options: options, cancellationToken: cancellation);
-        return result;
+        return await _collection.FindOneAndUpdateAsync(filter: filter, update: update, options: options, cancellationToken: cancellation);
     }
 
     /// <summary>
@@ -373,8 +362,7 @@ internal class MongoRepository<T> : IMongoRepository<T> where T : BaseEntity
         };
         // With ReturnDocument.Before, a call that inserts a new document returns null, because
         // there was no prior document. With After, the inserted document is returned.
-        var result = await _collection.FindOneAndUpdateAsync(filter: filter, update: update, options: options, cancellationToken: cancellation);
-        return result;
+        return await _collection.FindOneAndUpdateAsync(filter: filter, update: update, options: options, cancellationToken: cancellation);
     }
 
     /// <summary>
@@ -396,8 +384,7 @@ internal class MongoRepository<T> : IMongoRepository<T> where T : BaseEntity
             IsUpsert = true
         };
         // Same as the expression overload: Before yields null when the upsert inserted.
-        var result = await _collection.FindOneAndUpdateAsync(filter: filter, update: update, options: options, cancellationToken: cancellation);
-        return result;
+        return await _collection.FindOneAndUpdateAsync(filter: filter, update: update, options: options, cancellationToken: cancellation);
     }
 
 
@@ -412,8 +399,7 @@ internal class MongoRepository<T> : IMongoRepository<T> where T : BaseEntity
     {
         // Deletes only the first match in server order, since no sort is given, and returns it.
         // The result is null when nothing matched.
-        var result = await _collection.FindOneAndDeleteAsync(filter: filter, cancellationToken: cancellation);
-        return result;
+        return await _collection.FindOneAndDeleteAsync(filter: filter, cancellationToken: cancellation);
     }
 
     /// <summary>
@@ -426,8 +412,7 @@ internal class MongoRepository<T> : IMongoRepository<T> where T : BaseEntity
         CancellationToken cancellation = default)
     {
         // Null when nothing matched. Only one document is removed.
-        var result = await _collection.FindOneAndDeleteAsync(filter: filter, cancellationToken: cancellation);
-        return result;
+        return await _collection.FindOneAndDeleteAsync(filter: filter, cancellationToken: cancellation);
     }
 
     /// <summary>
@@ -585,7 +570,7 @@ internal class MongoRepository<T> : IMongoRepository<T> where T : BaseEntity
                     {
                         IsUpsert = true
                     }
-                ).Cast<WriteModel<T>>().ToList();
+                ).ToList();
             // Each chunk is a separate ordered bulk write with no transaction around the loop. If
             // one chunk fails, the chunks already written stay committed, and later chunks are
             // never sent.
@@ -625,7 +610,7 @@ internal class MongoRepository<T> : IMongoRepository<T> where T : BaseEntity
                     {
                         IsUpsert = false
                     }
-                ).Cast<WriteModel<T>>().ToList();
+                ).ToList();
             await _collection.BulkWriteAsync(models, cancellationToken: cancellation);
         }
     }
@@ -662,7 +647,7 @@ internal class MongoRepository<T> : IMongoRepository<T> where T : BaseEntity
                     {
                         IsUpsert = false
                     }
-                ).Cast<WriteModel<T>>().ToList();
+                ).ToList();
             await _collection.BulkWriteAsync(models, cancellationToken: cancellation);
         }
     }

@@ -36,9 +36,7 @@ namespace DorleTor.Services
                 // two separate singletons, one per contract, each created on first request.
                 services.AddSingleton(abstraction, (provider) =>
                 {
-                    var s = ActivatorUtilities.CreateInstance(provider, implementation);
-
-                    return s;
+                    return ActivatorUtilities.CreateInstance(provider, implementation);
                 });
             }
         }
